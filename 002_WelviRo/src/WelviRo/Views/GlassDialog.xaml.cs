@@ -4,6 +4,8 @@ using System.Windows.Media;
 
 namespace CydeNex.Views
 {
+    public enum GlassDialogKind { Question, Info, Warning, Error }
+
     public partial class GlassDialog : Window
     {
         private GlassDialog()
