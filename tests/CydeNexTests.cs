@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using CydeNex;
 using Xunit;
@@ -83,5 +89,63 @@ public class CydeNexTests
         Assert.False(result.Success);
         Assert.False(result.Unauthorized);
         Assert.Contains("برقرار نشد", result.Error);
+    }
+
+    [Fact]
+    public async Task AccountApi_reads_the_sites_snake_case_answers_and_its_error_shapes()
+    {
+        // سایتی روی همین ماشین؛ سازنده Site خصوصی است و Current فقط با Select عوض می‌شود
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/wp-json/dns/v1/app/";
+        probe.Stop();
+        var local = (Site)typeof(Site).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single()
+            .Invoke(new object[] { "local", "local", "127.0.0.1", baseUrl, baseUrl + "dns-config.json" });
+        typeof(SiteSelection).GetProperty(nameof(SiteSelection.Current))!.SetValue(null, local);
+
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(baseUrl);
+        listener.Start();
+        var seen = new List<string>();
+        var server = Task.Run(async () =>
+        {
+            foreach (var (code, body) in new[]
+            {
+                (200, "{\"token\":\"t1\",\"username\":\"u1\",\"display_name\":\"نام\",\"has_subscription\":true,\"active\":true,\"remaining_days\":12,\"expires_at_shamsi\":\"1405/01/01\",\"ip\":\"198.51.100.9\"}"),
+                (401, "{\"code\":\"rest_forbidden\",\"message\":\"نشست نامعتبر است\",\"data\":{\"status\":401}}"),
+                (500, "<html>error</html>")
+            })
+            {
+                var ctx = await listener.GetContextAsync();
+                using (var reader = new StreamReader(ctx.Request.InputStream))
+                    seen.Add($"{ctx.Request.HttpMethod} {ctx.Request.Url!.AbsolutePath} {ctx.Request.Headers["Authorization"]} {await reader.ReadToEndAsync()}");
+                ctx.Response.StatusCode = code;
+                var bytes = Encoding.UTF8.GetBytes(body);
+                await ctx.Response.OutputStream.WriteAsync(bytes);
+                ctx.Response.Close();
+            }
+        });
+
+        var login = await AccountApi.VerifyOtpAsync("c1", "123456");
+        Assert.True(login.Success);
+        Assert.Equal(("t1", "u1", "نام"), (login.Data!.Token, login.Data.Username, login.Data.DisplayName));
+        Assert.True(login.Data.HasSubscription && login.Data.Active);
+        Assert.Equal((12, "1405/01/01", "", "198.51.100.9"),
+            (login.Data.RemainingDays, login.Data.ExpiresAtShamsi, login.Data.ExpiresAt, login.Data.Ip));
+
+        var status = await AccountApi.GetStatusAsync("t1");
+        Assert.Equal((false, true, "نشست نامعتبر است"), (status.Success, status.Unauthorized, status.Error));
+
+        var ip = await AccountApi.RegisterIpAsync("t1", "198.51.100.9");
+        Assert.False(ip.Success || ip.Unauthorized);
+        Assert.Contains("500", ip.Error);
+
+        await server;
+        Assert.Equal(new[]
+        {
+            "POST /wp-json/dns/v1/app/otp/verify  {\"challenge_id\":\"c1\",\"code\":\"123456\"}",
+            "GET /wp-json/dns/v1/app/status Bearer t1 ",
+            "POST /wp-json/dns/v1/app/ip Bearer t1 {\"ip\":\"198.51.100.9\"}"
+        }, seen);
     }
 }
