@@ -91,10 +91,9 @@ public class CydeNexTests
         Assert.Contains("برقرار نشد", result.Error);
     }
 
-    [Fact]
-    public async Task AccountApi_reads_the_sites_snake_case_answers_and_its_error_shapes()
+    // سایتی روی همین ماشین؛ سازنده Site خصوصی است و Current فقط با Select عوض می‌شود
+    static string UseLocalSite()
     {
-        // سایتی روی همین ماشین؛ سازنده Site خصوصی است و Current فقط با Select عوض می‌شود
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/wp-json/dns/v1/app/";
@@ -102,6 +101,53 @@ public class CydeNexTests
         var local = (Site)typeof(Site).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single()
             .Invoke(new object[] { "local", "local", "127.0.0.1", baseUrl, baseUrl + "dns-config.json" });
         typeof(SiteSelection).GetProperty(nameof(SiteSelection.Current))!.SetValue(null, local);
+        return baseUrl;
+    }
+
+    [Fact]
+    public async Task DnsConfigLoader_takes_the_live_config_caches_it_and_falls_back_to_it_on_an_html_page()
+    {
+        var baseUrl = UseLocalSite();
+        var cache = Path.Combine(Dir, "dns-config-cache-local.json");
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(baseUrl);
+        listener.Start();
+        var server = Task.Run(async () =>
+        {
+            foreach (var body in new[]
+            {
+                "{\"server1Primary\":\"198.51.100.21\",\"server1Secondary\":\"198.51.100.22\",\"message\":\"پیام\"}",
+                "<!doctype html><html>404</html>"
+            })
+            {
+                var ctx = await listener.GetContextAsync();
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                ctx.Response.Close();
+            }
+        });
+        try
+        {
+            var (config, isLive) = await DnsConfigLoader.LoadAsync();
+            Assert.True(isLive);
+            Assert.Equal(("198.51.100.21", "198.51.100.22", "پیام"), (config.Server1Primary, config.Server1Secondary, config.Message));
+            Assert.Null(DnsConfigLoader.LastError);
+
+            (config, isLive) = await DnsConfigLoader.LoadAsync();
+            Assert.False(isLive);
+            Assert.Equal("198.51.100.21", config.Server1Primary);
+            Assert.Contains("dns-config.json", DnsConfigLoader.LastError);
+            await server;
+        }
+        finally
+        {
+            File.Delete(cache);
+        }
+    }
+
+    [Fact]
+    public async Task AccountApi_reads_the_sites_snake_case_answers_and_its_error_shapes()
+    {
+        var baseUrl = UseLocalSite();
 
         using var listener = new HttpListener();
         listener.Prefixes.Add(baseUrl);
