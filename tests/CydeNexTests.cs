@@ -91,8 +91,9 @@ public class CydeNexTests
         Assert.Contains("برقرار نشد", result.Error);
     }
 
-    // سایتی روی همین ماشین؛ سازنده Site خصوصی است و Current فقط با Select عوض می‌شود
-    static string UseLocalSite()
+    // سایتی روی همین ماشین که پاسخ‌ها را به ترتیب می‌دهد و درخواست‌ها را در seen می‌نویسد؛
+    // سازنده Site خصوصی است و Current فقط با Select عوض می‌شود
+    static Task ServeLocalSite(List<string> seen, params (int Code, string Body)[] answers)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -101,30 +102,32 @@ public class CydeNexTests
         var local = (Site)typeof(Site).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single()
             .Invoke(new object[] { "local", "local", "127.0.0.1", baseUrl, baseUrl + "dns-config.json" });
         typeof(SiteSelection).GetProperty(nameof(SiteSelection.Current))!.SetValue(null, local);
-        return baseUrl;
+
+        var listener = new HttpListener();
+        listener.Prefixes.Add(baseUrl);
+        listener.Start();
+        return Task.Run(async () =>
+        {
+            using (listener)
+                foreach (var (code, body) in answers)
+                {
+                    var ctx = await listener.GetContextAsync();
+                    using (var reader = new StreamReader(ctx.Request.InputStream))
+                        seen.Add($"{ctx.Request.HttpMethod} {ctx.Request.Url!.AbsolutePath} {ctx.Request.Headers["Authorization"]} {await reader.ReadToEndAsync()}");
+                    ctx.Response.StatusCode = code;
+                    await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                    ctx.Response.Close();
+                }
+        });
     }
 
     [Fact]
     public async Task DnsConfigLoader_takes_the_live_config_caches_it_and_falls_back_to_it_on_an_html_page()
     {
-        var baseUrl = UseLocalSite();
+        var server = ServeLocalSite(new List<string>(),
+            (200, "{\"server1Primary\":\"198.51.100.21\",\"server1Secondary\":\"198.51.100.22\",\"message\":\"پیام\"}"),
+            (200, "<!doctype html><html>404</html>"));
         var cache = Path.Combine(Dir, "dns-config-cache-local.json");
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        var server = Task.Run(async () =>
-        {
-            foreach (var body in new[]
-            {
-                "{\"server1Primary\":\"198.51.100.21\",\"server1Secondary\":\"198.51.100.22\",\"message\":\"پیام\"}",
-                "<!doctype html><html>404</html>"
-            })
-            {
-                var ctx = await listener.GetContextAsync();
-                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                ctx.Response.Close();
-            }
-        });
         try
         {
             var (config, isLive) = await DnsConfigLoader.LoadAsync();
@@ -147,30 +150,11 @@ public class CydeNexTests
     [Fact]
     public async Task AccountApi_reads_the_sites_snake_case_answers_and_its_error_shapes()
     {
-        var baseUrl = UseLocalSite();
-
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
         var seen = new List<string>();
-        var server = Task.Run(async () =>
-        {
-            foreach (var (code, body) in new[]
-            {
-                (200, "{\"token\":\"t1\",\"username\":\"u1\",\"display_name\":\"نام\",\"has_subscription\":true,\"active\":true,\"remaining_days\":12,\"expires_at_shamsi\":\"1405/01/01\",\"ip\":\"198.51.100.9\"}"),
-                (401, "{\"code\":\"rest_forbidden\",\"message\":\"نشست نامعتبر است\",\"data\":{\"status\":401}}"),
-                (500, "<html>error</html>")
-            })
-            {
-                var ctx = await listener.GetContextAsync();
-                using (var reader = new StreamReader(ctx.Request.InputStream))
-                    seen.Add($"{ctx.Request.HttpMethod} {ctx.Request.Url!.AbsolutePath} {ctx.Request.Headers["Authorization"]} {await reader.ReadToEndAsync()}");
-                ctx.Response.StatusCode = code;
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
-        });
+        var server = ServeLocalSite(seen,
+            (200, "{\"token\":\"t1\",\"username\":\"u1\",\"display_name\":\"نام\",\"has_subscription\":true,\"active\":true,\"remaining_days\":12,\"expires_at_shamsi\":\"1405/01/01\",\"ip\":\"198.51.100.9\"}"),
+            (401, "{\"code\":\"rest_forbidden\",\"message\":\"نشست نامعتبر است\",\"data\":{\"status\":401}}"),
+            (500, "<html>error</html>"));
 
         var login = await AccountApi.VerifyOtpAsync("c1", "123456");
         Assert.True(login.Success);
