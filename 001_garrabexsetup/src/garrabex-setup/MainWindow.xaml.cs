@@ -125,6 +125,7 @@ namespace WelneNex
                     rows[i].SetFailed();
                     failed = true;
                     MessageBox.Show(this, "خطا در نصب:\n" + ex.Message, "qualetor", MessageBoxButton.OK, MessageBoxImage.Error);
+                    UpdateProgress(2); // بازگشت به انتخاب محل نصب تا کاربر دوباره تلاش کند یا ببندد
                     break;
                 }
                 await Task.Delay(200);

@@ -13,18 +13,19 @@ namespace WelneNex
             var shellType = Type.GetTypeFromProgID("WScript.Shell")
                             ?? throw new InvalidOperationException("WScript.Shell روی این سیستم در دسترس نیست.");
             dynamic shell = Activator.CreateInstance(shellType)!;
+            dynamic? link = null;
             try
             {
-                dynamic link = shell.CreateShortcut(linkPath);
+                link = shell.CreateShortcut(linkPath);
                 link.TargetPath = targetPath;
                 link.WorkingDirectory = workingDirectory;
                 link.Description = description;
                 link.IconLocation = targetPath + ",0";
                 link.Save();
-                Marshal.FinalReleaseComObject(link);
             }
             finally
             {
+                if (link != null) Marshal.FinalReleaseComObject(link);
                 Marshal.FinalReleaseComObject(shell);
             }
         }
