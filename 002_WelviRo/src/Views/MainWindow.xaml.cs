@@ -707,6 +707,7 @@ netsh interface isatap set state disabled");
         else
         {
             Log("خطا در تنظیم DNS — برنامه را با دسترسی Administrator اجرا کنید.", BrushError);
+            await DisconnectAsync(); // IPv6 غیرفعال‌شده بازگردانده شود
             SetStatus("آماده برای اتصال", "#6B7280");
             StopAnim("GlowPulse");
         }

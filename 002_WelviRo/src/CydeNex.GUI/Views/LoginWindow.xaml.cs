@@ -51,10 +51,9 @@ public partial class LoginWindow : Window
         {
             if (!System.IO.File.Exists(CooldownStoreFile))
             {
-                return;
+                _resendAvailableAtUtc = DateTime.MinValue;
             }
-
-            if (long.TryParse(System.IO.File.ReadAllText(CooldownStoreFile).Trim(), out var ticks))
+            else if (long.TryParse(System.IO.File.ReadAllText(CooldownStoreFile).Trim(), out var ticks))
             {
                 _resendAvailableAtUtc = new DateTime(ticks, DateTimeKind.Utc);
             }
