@@ -59,7 +59,7 @@ namespace CydeNex
                 try
                 {
                     using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
-                    client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/2.0.0");
+                    client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/" + UpdateChecker.CurrentVersion);
                     // Cache-buster + request-level no-cache directives (defense beyond server headers).
                     string url = $"{RemoteUrl}?_={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);

@@ -84,7 +84,7 @@ namespace CydeNex
             try
             {
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-                client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/2.0.0");
+                client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/" + UpdateChecker.CurrentVersion);
                 using var request = new HttpRequestMessage(method, SiteSelection.Current.ApiBaseUrl + path);
                 if (token is not null)
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -165,7 +165,7 @@ namespace CydeNex
             try
             {
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-                client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/2.0.0");
+                client.DefaultRequestHeaders.Add("User-Agent", "CydeNex/" + UpdateChecker.CurrentVersion);
                 var text = (await client.GetStringAsync(url)).Trim();
                 return IPAddress.TryParse(text, out var ip) ? ip.ToString() : null;
             }

@@ -155,7 +155,7 @@ public partial class LoginWindow : Window
     {
         Play("WindowFadeIn");
         Play("RingSpin");
-        VersionText.Text = "v2.0.0";
+        VersionText.Text = "v" + UpdateChecker.CurrentVersion;
         UpdateSiteSelectionUi();
         RestoreResendCooldown();
         PhoneInput.Focus();

@@ -13,8 +13,6 @@ namespace CydeNex.Views;
 
 public partial class MainWindow : Window
 {
-    private const string AppVersion = "2.0.0";
-
     private bool _connected;
     private bool _processing;
     private DnsMode _mode;
