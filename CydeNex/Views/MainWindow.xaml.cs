@@ -487,14 +487,14 @@ public partial class MainWindow : Window
             Log("در حال دریافت آخرین تنظیمات DNS از سرور...", BrushInfo);
         }
 
-        var (config, success) = await DnsConfigLoader.LoadAsync();
+        var (config, isLive) = await DnsConfigLoader.LoadAsync();
 
         _dns1Primary   = config.Server1Primary;
         _dns1Secondary = config.Server1Secondary;
 
         if (!silent)
         {
-            if (success)
+            if (isLive)
             {
                 Log($"تنظیمات DNS بروز شد ✓  سرور ۱: {_dns1Primary}  |  سرور ۲: {_dns1Secondary}", BrushSuccess);
                 if (!string.IsNullOrEmpty(config.Message))
@@ -511,7 +511,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (success && _mode == DnsMode.Server2)
+        if (isLive && _mode == DnsMode.Server2)
             Dispatcher.Invoke(() => DnsPickerLabel.Text = $"سرور ۲  —  {_dns1Secondary}");
     }
 
@@ -618,8 +618,7 @@ public partial class MainWindow : Window
         _customDns1   = d1;
         _customDns2   = string.IsNullOrEmpty(d2) ? null : d2;
 
-        var lbl = string.IsNullOrEmpty(d2) ? $"دلخواه  —  {d1}" : $"دلخواه  —  {d1} / {d2}";
-        DnsPickerLabel.Text = lbl;
+        DnsPickerLabel.Text = string.IsNullOrEmpty(d2) ? $"دلخواه  —  {d1}" : $"دلخواه  —  {d1} / {d2}";
         DnsPopup.IsOpen = false;
     }
 
@@ -692,10 +691,10 @@ netsh interface isatap set state disabled");
 
         // DNS
         Log(DnsLogMessage(), BrushInfo);
-        bool dnsCmd = await RunPS(BuildDnsCmd());
+        bool dnsOk = await RunPS(BuildDnsCmd());
         await RunPS("ipconfig /flushdns");
 
-        if (dnsCmd)
+        if (dnsOk)
         {
             Log(DnsSuccessMessage(), BrushSuccess);
             Log("سیستم شما بهینه‌سازی شد ✓", BrushSuccess);
@@ -760,7 +759,7 @@ Get-NetAdapter | Where-Object { $_.Status -eq 'Up' } |
 
     string BuildDnsCmd()
     {
-        string? dns1 = _mode switch
+        string? servers = _mode switch
         {
             DnsMode.Server1 => PsQuote(_dns1Primary),
             DnsMode.Server2 => PsQuote(_dns1Secondary),
@@ -774,7 +773,7 @@ Get-NetAdapter | Where-Object { $_.Status -eq 'Up' } |
         return $@"
 $adapters = Get-NetAdapter | Where-Object {{ $_.Status -eq 'Up' }}
 foreach ($a in $adapters) {{
-    Set-DnsClientServerAddress -InterfaceIndex $a.InterfaceIndex -ServerAddresses ({dns1})
+    Set-DnsClientServerAddress -InterfaceIndex $a.InterfaceIndex -ServerAddresses ({servers})
 }}";
     }
 
