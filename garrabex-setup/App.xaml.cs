@@ -75,7 +75,7 @@ namespace WelneNex
         {
             var programs = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
             ShortcutHelper.Create(
-                Path.Combine(programs, "WELVIRO DNS Optimizer.lnk"),
+                Path.Combine(programs, AppName + ".lnk"),
                 Path.Combine(installDir, ExeName),
                 installDir, "مدیریت DNS اختصاصی qualetor");
         }
@@ -86,7 +86,7 @@ namespace WelneNex
             {
                 var desktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
                 ShortcutHelper.Create(
-                    Path.Combine(desktop, "WELVIRO DNS Optimizer.lnk"),
+                    Path.Combine(desktop, AppName + ".lnk"),
                     Path.Combine(installDir, ExeName),
                     installDir, "مدیریت DNS اختصاصی qualetor");
             }
@@ -97,8 +97,8 @@ namespace WelneNex
 
         static void WriteUninstaller(string installDir)
         {
-            var startMenuLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "WELVIRO DNS Optimizer.lnk");
-            var desktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "WELVIRO DNS Optimizer.lnk");
+            var startMenuLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), AppName + ".lnk");
+            var desktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), AppName + ".lnk");
             var script =
                 "@echo off\r\n" +
                 "chcp 65001 >nul\r\n" +

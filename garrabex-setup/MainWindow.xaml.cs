@@ -144,7 +144,7 @@ namespace WelneNex
             {
                 try
                 {
-                    var app = System.IO.Path.Combine(InstallPath.Text, "CydeNex.exe");
+                    var app = System.IO.Path.Combine(InstallPath.Text, InstallEngine.ExeName);
                     if (System.IO.File.Exists(app))
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(app) { UseShellExecute = true, WorkingDirectory = InstallPath.Text });
                 }
